@@ -26,7 +26,7 @@ namespace RENDANOR.LTT.DB.Tool
             if (!Directory.Exists(GlobalConfig.ConfigPath))
             {
                 System.Windows.MessageBox.Show("This tool must be placed in the same folder as RENDANOR.LTT.GUI.exe in order to work.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
-                this.Close();
+                Environment.Exit(0);
             }
 
             ExportButton.Click += ExportButton_Click;
@@ -37,14 +37,14 @@ namespace RENDANOR.LTT.DB.Tool
 
             #region functions
 
-            // Runs before the event handlers are attached, so a window closed here never has them.
+            // Runs before the window is shown, so it exits the tool rather than closing the window.
             void CheckIfGuiOpen()
             {
                 // The process name is matched without the ".exe" extension.
                 if (Process.GetProcessesByName("RENDANOR.LTT.GUI").Count() > 0)
                 {
                     System.Windows.MessageBox.Show("RENDANOR.LTT.GUI is running, please close the GUI and try again!", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    this.Close();
+                    Environment.Exit(0);
                 }
             }
 
@@ -103,9 +103,10 @@ namespace RENDANOR.LTT.DB.Tool
                 string statusMessage = " ";
 
                 ofd.Filter = "Text files (*.sql)|*.sql";
-                ofd.ShowDialog();
-                // If the dialog is cancelled, FileName is an empty string and that is what gets
-                // passed on.
+                if (ofd.ShowDialog() != true)
+                {
+                    return;
+                }
                 string sqlFile = ofd.FileName;
 
                 UserDialog.Text = "";
