@@ -113,7 +113,7 @@ namespace RENDANOR.LTT.DB.Tool
                 UserDialog.Text += "Executing SQL script\n";
                 UserDialog.Text += "\t" + "'" + sqlFile + "' ...\n";
 
-                Task.Factory.StartNew(() => statusMessage = statusMessage = GlobalConfig.ExecuteSqlScript(sqlFile))
+                Task.Factory.StartNew(() => statusMessage = GlobalConfig.ExecuteSqlScript(sqlFile))
                     .ContinueWith((tsk) =>
                     {
                         if (tsk.Exception != null)
